@@ -243,15 +243,18 @@ namespace XDOP.schemas_galdevia_org.service
                 return;
                          
             // Remove then Add keeps only the latest value per variable name. Calling Add alone
-            // would throw on the second notice for the same name.
+            // would throw on the second notice for the same name. The add accessor reads
+            // MyVariableValues under LockSubscribedToServiceEvents, so it is changed under it too.
+            lock ( LockSubscribedToServiceEvents )
+            {
             if (MyVariableValues.ContainsKey(varName) )               //Store most recently received state value.
                 MyVariableValues.Remove(varName);
             MyVariableValues.Add(varName, value);
+            }
 
             // Only "Record" is forwarded to subscribers. Other variables are only cached.
             if (varName.Equals("Record")) 
-                if (EventStorageRecord != null)
-                    EventStorageRecord((string)value);
+                EventStorageRecord?.Invoke((string)value);
             }
         //Actions
         public void SetColumnDelimiter(char delimiter)

@@ -15,6 +15,7 @@ namespace XDOPLib
         private readonly object lockDevice = new object();
         private readonly List<IServiceCallback> callbacks = new List<IServiceCallback>();
         private readonly Dictionary<string, object> variables = new Dictionary<string, object>();
+        private readonly List<KeyValuePair<string, object>> pendingNotices = new List<KeyValuePair<string, object>>();
         private StringBuilder dataFile;
         private int sampleCount;
         private Timer sampleTimer;
@@ -79,7 +80,7 @@ namespace XDOPLib
                         dataFile = new StringBuilder(string.Join(Delimiter, Columns));
                         sampleCount = 0;
                         int periodMs = Convert.ToInt32(variables["RecordEventPeriod"]) * 1000;
-                        sampleTimer = new Timer(Sample);
+                        sampleTimer = new Timer(state => { Sample(state); Notify(); });
                         Sample(sampleTimer);
                         sampleTimer.Change(periodMs, periodMs);
                         break;
@@ -90,8 +91,9 @@ namespace XDOPLib
                     default:
                         throw new ArgumentException("Unknown action: " + actionName);
                 }
-                return null;
             }
+            Notify();
+            return null;
         }
 
         private string Delimiter
@@ -123,8 +125,24 @@ namespace XDOPLib
         private void SetVariable(string name, object value)
         {
             variables[name] = value;
-            foreach (IServiceCallback callback in callbacks.ToArray())
-                callback("VariableChanged", this, name, value);
+            pendingNotices.Add(new KeyValuePair<string, object>(name, value));
+        }
+
+        // Sends the pending notices outside lockDevice, so that a callback that takes its own lock
+        // cannot deadlock with a thread that holds that lock and calls AddCallback or RemoveCallback.
+        private void Notify()
+        {
+            KeyValuePair<string, object>[] notices;
+            IServiceCallback[] targets;
+            lock (lockDevice)
+            {
+                notices = pendingNotices.ToArray();
+                pendingNotices.Clear();
+                targets = callbacks.ToArray();
+            }
+            foreach (KeyValuePair<string, object> notice in notices)
+                foreach (IServiceCallback callback in targets)
+                    callback("VariableChanged", this, notice.Key, notice.Value);
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using XDOPLib;
 using XDOP.schemas_galdevia_org.service;
 using Xunit;
@@ -77,7 +79,7 @@ namespace XDOP.Tests
         }
 
         [Fact]
-        public void RecordChanged_ReplaysLastRecord_AndStopsAfterLastSubscriberLeaves()
+        public async Task RecordChanged_ReplaysLastRecord_AndStopsAfterLastSubscriberLeaves()
         {
             DataLogger logger = NewLogger();
             List<string> first = new List<string>(), second = new List<string>(), again = new List<string>();
@@ -100,6 +102,22 @@ namespace XDOP.Tests
             logger.StartLogging();
             logger.StopLogging();
             Assert.Equal(logger.Record, Assert.Single(again));
+
+            // Subscribing and unsubscribing while records arrive on another thread, first as the
+            // only subscriber and then beside another one, throws on neither thread.
+            logger.RecordChanged -= again.Add;
+            OnChangeDataLoggerRecord ignore = record => { };
+            bool stop = false;
+            Task logging = Task.Run(() => { while (!Volatile.Read(ref stop)) logger.StartLogging(); });
+            for (int round = 0; round < 2; round++, logger.RecordChanged += record => { })
+                for (int i = 0; i < 500000; i++)
+                {
+                    logger.RecordChanged += ignore;
+                    logger.RecordChanged -= ignore;
+                }
+            Volatile.Write(ref stop, true);
+            await logging;
+            logger.StopLogging();
         }
     }
 }
