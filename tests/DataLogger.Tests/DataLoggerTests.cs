@@ -109,12 +109,17 @@ namespace XDOP.Tests
             OnChangeDataLoggerRecord ignore = record => { };
             bool stop = false;
             Task logging = Task.Run(() => { while (!Volatile.Read(ref stop)) logger.StartLogging(); });
-            for (int round = 0; round < 2; round++, logger.RecordChanged += record => { })
+            void SubscribeAndUnsubscribe()
+            {
                 for (int i = 0; i < 500000; i++)
                 {
                     logger.RecordChanged += ignore;
                     logger.RecordChanged -= ignore;
                 }
+            }
+            SubscribeAndUnsubscribe();
+            logger.RecordChanged += record => { };
+            SubscribeAndUnsubscribe();
             Volatile.Write(ref stop, true);
             await logging;
             logger.StopLogging();
