@@ -264,33 +264,33 @@ namespace XDOP.schemas_galdevia_org.service
             invokeInputParameters.Add("delimiter", delimiter);        
             // The action result and output parameters are not used. Failures surface only as
             // exceptions from InvokeAction.
-            object ob = MyService.InvokeAction("SetColumnDelimiter", invokeInputParameters, ref invokeOutputParameters);
+            MyService.InvokeAction("SetColumnDelimiter", invokeInputParameters, ref invokeOutputParameters);
         }
         public void SetRecordColumns(string columnList)
         {
             Dictionary<string, object> invokeInputParameters = new Dictionary<string, object>();
             Dictionary<string, object> invokeOutputParameters = new Dictionary<string, object>();
             invokeInputParameters.Add("columnList", columnList);        
-            object ob = MyService.InvokeAction("SetRecordColumns", invokeInputParameters, ref invokeOutputParameters);
+            MyService.InvokeAction("SetRecordColumns", invokeInputParameters, ref invokeOutputParameters);
         }
         public void SetRecordEventPeriod(byte period)
         {
             Dictionary<string, object> invokeInputParameters = new Dictionary<string, object>();
             Dictionary<string, object> invokeOutputParameters = new Dictionary<string, object>();
             invokeInputParameters.Add("period", period);        
-            object ob = MyService.InvokeAction("SetRecordEventPeriod", invokeInputParameters, ref invokeOutputParameters);
+            MyService.InvokeAction("SetRecordEventPeriod", invokeInputParameters, ref invokeOutputParameters);
         }
         public void StartLogging()
         {
             Dictionary<string, object> invokeInputParameters = new Dictionary<string, object>();
             Dictionary<string, object> invokeOutputParameters = new Dictionary<string, object>();
-            object ob = MyService.InvokeAction("StartLogging", invokeInputParameters, ref invokeOutputParameters);
+            MyService.InvokeAction("StartLogging", invokeInputParameters, ref invokeOutputParameters);
         }
         public void StopLogging()
         {
             Dictionary<string, object> invokeInputParameters = new Dictionary<string, object>();
             Dictionary<string, object> invokeOutputParameters = new Dictionary<string, object>();
-            object ob = MyService.InvokeAction("StopLogging", invokeInputParameters, ref invokeOutputParameters);
+            MyService.InvokeAction("StopLogging", invokeInputParameters, ref invokeOutputParameters);
         }
         
         //State variable accessor methods
