@@ -212,12 +212,10 @@ namespace XDOP.schemas_galdevia_org.service
                     {
                         if (SubscribedToServiceEvents)
                         {
-                            // Both halves of this condition test the same thing, so the service
-                            // callback is dropped only when the last subscriber has been removed.
-                            // SubscribedToServiceEvents is then cleared so the next add subscribes
-                            // again.
-                            if (((EventStorageRecord == null)||(EventStorageRecord.GetInvocationList().Length == 0))
-                && ((EventStorageRecord == null)||(EventStorageRecord.GetInvocationList().Length == 0)))
+                            // The service callback is dropped only when the last subscriber has
+                            // been removed. SubscribedToServiceEvents is then cleared so the next
+                            // add subscribes again.
+                            if ((EventStorageRecord == null)||(EventStorageRecord.GetInvocationList().Length == 0))
                             {
                                 MyService.RemoveCallback(new IServiceCallback(XDOPServiceCallback));
                                 SubscribedToServiceEvents = false;
